@@ -18,7 +18,7 @@ public partial class SubmissionDialog : Window
     public static SubmissionDialog ForSoftwareRequest(AppLanguage language, string group, Action<string, string> onSubmit)
     {
         var dialog = new SubmissionDialog(onSubmit);
-        var zh = language == AppLanguage.ZhCn;
+        var zh = language == AppLanguage.Chinese;
 
         dialog.TitleText.Text = zh ? "输入您想要的产品名称，我们会尽快补充上架" : "Tell us which product you need. We’ll add it as soon as possible.";
         dialog.MainLabel.Text = zh ? "软件名称" : "Software name";
@@ -34,7 +34,7 @@ public partial class SubmissionDialog : Window
     public static SubmissionDialog ForFeedback(AppLanguage language, Action<string, string> onSubmit)
     {
         var dialog = new SubmissionDialog(onSubmit);
-        var zh = language == AppLanguage.ZhCn;
+        var zh = language == AppLanguage.Chinese;
 
         dialog.TitleText.Text = zh ? "感谢你的反馈，帮助我们持续改进" : "Thanks for helping us improve KeyFloat";
         dialog.MainLabel.Text = zh ? "问题与建议" : "Issue or suggestion";

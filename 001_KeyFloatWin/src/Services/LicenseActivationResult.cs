@@ -1,0 +1,9 @@
+namespace KeyFloat.Win.Services;
+
+public enum LicenseActivationResult
+{
+    Activated,
+    EmptyCode,
+    InvalidCode,
+    PersistenceFailed
+}
