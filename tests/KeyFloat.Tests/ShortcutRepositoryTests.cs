@@ -1,5 +1,6 @@
 using KeyFloat.Core.Models;
 using KeyFloat.Core.Services;
+using KeyFloat.Win.ViewModels;
 
 namespace KeyFloat.Tests;
 
@@ -68,7 +69,10 @@ public sealed class ShortcutRepositoryTests
 
         var sections = Shipped.Filter(Shipped.FindSoftware("vscode")!, "all", "", true, favorites);
 
-        Assert.Equal("find", Assert.Single(Assert.Single(sections).Items).Id);
+        var item = Assert.Single(Assert.Single(sections).Items);
+        Assert.Equal("find", item.Id);
+        Assert.Equal("\uE735", new ShortcutRowViewModel(item, "", [], true).FavoriteGlyph);
+        Assert.Equal("\uE734", new ShortcutRowViewModel(item, "", [], false).FavoriteGlyph);
     }
 
     [Fact]

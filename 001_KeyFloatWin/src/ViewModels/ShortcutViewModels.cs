@@ -18,7 +18,7 @@ public sealed record ShortcutRowViewModel(
     IReadOnlyList<string> Keys,
     bool IsFavorite)
 {
-    public string FavoriteGlyph => IsFavorite ? "\uE734" : "\uE735";
+    public string FavoriteGlyph => IsFavorite ? "\uE735" : "\uE734";
 }
 
 public sealed class PickerSectionViewModel
