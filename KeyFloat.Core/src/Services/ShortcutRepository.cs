@@ -192,7 +192,7 @@ public sealed class ShortcutRepository
         }
 
         var normalized = builder.ToString().Normalize(NormalizationForm.FormC);
-        foreach (var (replacement, target) in new[]
+        foreach (var (alias, canonical) in new[]
         {
             ("control", "ctrl"), ("ctl", "ctrl"), ("控制", "ctrl"),
             ("option", "alt"), ("选项", "alt"), ("换档", "shift"),
@@ -202,7 +202,7 @@ public sealed class ShortcutRepository
             ("+", " "), ("-", " "), ("/", " slash "), ("\\", " backslash ")
         })
         {
-            normalized = normalized.Replace(replacement, target, StringComparison.Ordinal);
+            normalized = normalized.Replace(alias, canonical, StringComparison.Ordinal);
         }
 
         normalized = Regex.Replace(normalized, @"[^\p{L}\p{N}]+", " ");
